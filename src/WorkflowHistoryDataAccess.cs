@@ -243,7 +243,7 @@ namespace Zensaro.WorkflowFramework
                 IWorkflowDataAccess workflowDataAccess = new DBWorkflowDataAccess();
                 NameValueCollection workflowParams = new NameValueCollection();
                 //APT workflow access database name path.
-                workflowParams.Add(DBWorkflowResource.DBNVColumnName, workflowHistoryItem.WorkflowPath);
+                workflowParams.Add(DBWorkflowResource.DBNameParamKey, workflowHistoryItem.WorkflowPath);
                 workflowDataAccess.Initialize(workflowParams);
                 //Initializing workflow status.
                 WorkflowStatus workflowStatus;
