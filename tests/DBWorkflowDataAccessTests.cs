@@ -322,17 +322,20 @@ namespace Zensaro.WorkflowFramework.Tests
             first[columns[1]] = "a-result";
             InputRow second = new InputRow();
             second[columns[1]] = "b-result";
-            table.Rows.Add(first);
-            table.Rows.Add(second);
+            InputRow third = new InputRow();
+            third[columns[0]] = "c";
+            table.Rows.AddRange(new[] { first, second, third });
             Assert.True(access.SetDataFiles(table));
 
             List<InputColumn> readAgain = access.GetDataSourceColumns(dbFile);
             List<InputRow> rows = access.GetDataFiles(dbFile, table);
-            Assert.Equal(2, rows.Count);
+            Assert.Equal(3, rows.Count);
             Assert.Equal("a", rows[0][readAgain[0]]);
             Assert.Equal("a-result", rows[0][readAgain[1]]);
             Assert.Null(rows[1][readAgain[0]]);
             Assert.Equal("b-result", rows[1][readAgain[1]]);
+            Assert.Equal("c", rows[2][readAgain[0]]);
+            Assert.Null(rows[2][readAgain[1]]);
 
             Execute(dbFile, "DROP TABLE DataFiles; DROP TABLE DataSources;");
             Assert.Empty(access.GetDataSourceColumns(dbFile));

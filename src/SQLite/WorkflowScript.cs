@@ -185,18 +185,12 @@ namespace Zensaro.Data.SQLite
         }
 
         /// <summary>
-        /// Values reach the database as parameters, so only the NUL character, which ends a text
-        /// read back, is removed. False for no text.
+        /// Values reach the database as parameters, which carry every character, so the text is
+        /// left as it is. False for no text.
         /// </summary>
         public bool FixInvalidDBCharacters(ref string value)
         {
-            if (value == null)
-            {
-                return false;
-            }
-
-            value = value.Replace("\0", string.Empty);
-            return true;
+            return value != null;
         }
         #endregion
 
