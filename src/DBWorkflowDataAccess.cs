@@ -679,7 +679,7 @@ namespace Zensaro.WorkflowFramework
                 // Open the database
                 OpenDatabaseFile();
 
-                m_sqlLiteWorkflow.UpdateJobStatus(workflowID, jobID, jobStatus.StatusValue.ToString());
+                m_sqlLiteWorkflow.UpdateJobStatus(workflowID, jobID, jobStatus.StatusValue.ToString(), statusDescription);
             }
             catch (Exception ex)
             {
@@ -1290,8 +1290,7 @@ namespace Zensaro.WorkflowFramework
 
             try
             {
-                // The database is not closed here. A duplicate JobID throws from Add, and
-                // unparsable numbers become 0.
+                // A duplicate JobID throws from Add, and unparsable numbers become 0.
                 OpenDatabaseFile();
                 DataTable dt = this.m_sqlLiteWorkflow.GetJobProgress();
 
@@ -1315,6 +1314,10 @@ namespace Zensaro.WorkflowFramework
             catch (Exception ex)
             {
                 throw new Exception(ex.Message);
+            }
+            finally
+            {
+                CloseDatabaseFile();
             }
         }
 
@@ -1454,11 +1457,6 @@ namespace Zensaro.WorkflowFramework
             {
                 this.OpenDatabaseFile();
 
-                // Existing data files are cleared before the transaction begins, so a failure
-                // further down rolls back only the inserts and leaves the table empty rather than
-                // restoring the old contents.
-                this.m_sqlLiteWorkflow.ClearDataFiles();
-
                 List<InputColumn> inputColumns = this.GetDataSourceColumns();
 
                 String value = string.Empty;
@@ -1467,6 +1465,10 @@ namespace Zensaro.WorkflowFramework
 
                 // wrap this is a transaction, this is the biggest API to optimaze
                 this.m_sqlLiteWorkflow.BeginTransaction();
+
+                // Existing data files are cleared inside the transaction, so a failure further
+                // down restores the old contents.
+                this.m_sqlLiteWorkflow.ClearDataFiles();
 
                 foreach (InputColumn inputColumn in inputColumns)
                 {

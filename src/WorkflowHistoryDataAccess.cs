@@ -46,10 +46,10 @@ namespace Zensaro.WorkflowFramework
             get { return "value"; }
         }
         /// <summary>
-        /// Row filter template: {0} is the column name and {1} is the search text, matched as a
-        /// substring.
+        /// Row filter template: {0} is the column name and {1} is the search text, matched as the
+        /// whole value.
         /// </summary>
-        protected string format = "{0} LIKE('*{1}*')";
+        protected string format = "{0} = '{1}'";
         #endregion
 
         #region Member functions
@@ -514,10 +514,8 @@ namespace Zensaro.WorkflowFramework
             {
                 OpenDatabaseFile();
                 DataTable dataTable = m_AnalysisSupportDB.GetHistoryDatabaseInformation();
-                // The pattern puts * on both sides of the value, so any key that contains
-                // rowFilter matches, not only an exact key. For example, "Path" would also match a
-                // key such as "DataPath". The value is written into the filter expression as it is
-                // given.
+                // Only the key equal to rowFilter matches. The value is written into the filter
+                // expression as it is given.
                 dataTable.DefaultView.RowFilter = string.Format(this.format, this.KeyColNameParamRaw, rowFilter);
                 if (dataTable.DefaultView.ToTable().Rows.Count == 0)
                 {
@@ -528,8 +526,7 @@ namespace Zensaro.WorkflowFramework
                 else
                 {
                     string columnName = this.ValueColNameParamRaw;
-                    // When several keys match, only the first row of the filtered view is used. A
-                    // DBNull value fails this cast, and the error comes back as a plain Exception.
+                    // A DBNull value fails this cast, and the error comes back as a plain Exception.
                     string data = (string)dataTable.DefaultView[0][columnName];
                     // The filter is cleared only on this success path; a throw above leaves it
                     // set.

@@ -337,6 +337,13 @@ namespace Zensaro.WorkflowFramework.Tests
             Assert.Equal("c", rows[2][readAgain[0]]);
             Assert.Null(rows[2][readAgain[1]]);
 
+            // An insert that fails keeps the data files saved before.
+            Execute(dbFile, "CREATE TRIGGER FailedInsert BEFORE INSERT ON DataFiles WHEN NEW.file_name = 'd' " +
+                "BEGIN SELECT RAISE(ABORT, 'insert failed'); END;");
+            third[columns[0]] = "d";
+            Assert.False(access.SetDataFiles(table));
+            Assert.Equal(3, access.GetDataFiles(dbFile, table).Count);
+
             Execute(dbFile, "DROP TABLE DataFiles; DROP TABLE DataSources;");
             Assert.Empty(access.GetDataSourceColumns(dbFile));
         }

@@ -150,11 +150,11 @@ namespace Zensaro.WorkflowFramework.Tests
         }
 
         [Fact]
-        public void InformationValuesAreFoundByPartOfTheirKey()
+        public void InformationValuesAreFoundByTheirKey()
         {
-            WorkflowHistoryDataAccess history = Open("INSERT INTO Information VALUES ('DataPath', '/data'), ('Version', '2');");
-            Assert.Equal("2", history.GetInformationValue("Version"));
-            Assert.Equal("/data", history.GetInformationValue("Path"));
+            WorkflowHistoryDataAccess history = Open("INSERT INTO Information VALUES ('DataPath', '/data'), ('Path', '/local');");
+            Assert.Equal("/data", history.GetInformationValue("DataPath"));
+            Assert.Equal("/local", history.GetInformationValue("Path"));
 
             Exception ex = Assert.Throws<Exception>(() => history.GetInformationValue("Owner"));
             Assert.Equal("Parameter not found.", ex.Message);

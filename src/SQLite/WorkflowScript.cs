@@ -173,9 +173,10 @@ namespace Zensaro.Data.SQLite
                 workflowId, jobId);
         }
 
-        public void UpdateJobStatus(string workflowId, string jobId, string status)
+        public void UpdateJobStatus(string workflowId, string jobId, string status, string statusText)
         {
-            ExecuteNonQuery("UPDATE JobRuns SET status = @p2 WHERE workflow_id = @p0 AND job_id = @p1", workflowId, jobId, status);
+            ExecuteNonQuery("UPDATE JobRuns SET status = @p2, status_text = @p3 WHERE workflow_id = @p0 AND job_id = @p1",
+                workflowId, jobId, status, statusText);
         }
 
         public void UpdateAllowResume(string workflowId, string jobType, bool allowResume)

@@ -47,5 +47,5 @@ CREATE TABLE WorkflowRuns (workflow_id TEXT PRIMARY KEY, display_name TEXT, prio
     status TEXT, status_text TEXT);
 
 CREATE TABLE JobRuns (workflow_id TEXT REFERENCES WorkflowRuns (workflow_id),
-    job_id TEXT REFERENCES JobConstants (job_id), job_order INTEGER, status TEXT,
+    job_id TEXT REFERENCES JobConstants (job_id), job_order INTEGER, status TEXT, status_text TEXT,
     allow_resume INTEGER NOT NULL DEFAULT 0, PRIMARY KEY (workflow_id, job_id));
