@@ -70,9 +70,7 @@ namespace Zensaro.WorkflowFramework
             {
                 DataTable dtWorkflowConfiguration = m_sqlLiteWorkflow.GetWorkflowConfiguration();
 
-                DataTable dt2 = null;
-
-                dt2 = m_sqlLiteWorkflow.GetJobsForNewWorkflowRun();
+                DataTable dtJobs = m_sqlLiteWorkflow.GetJobsForNewWorkflowRun();
 
                 m_sqlLiteWorkflow.BeginTransaction();
                 // Priority comes from the first configuration row. An empty configuration table or
@@ -81,10 +79,10 @@ namespace Zensaro.WorkflowFramework
                     int.Parse(dtWorkflowConfiguration.Rows[0]["default_priority"].ToString()), 
                     ExecutionStatus.Created.ToString());
 
-                for (int ctr = 0; ctr < dt2.Rows.Count; ctr++)
+                for (int ctr = 0; ctr < dtJobs.Rows.Count; ctr++)
                 {
-                    m_sqlLiteWorkflow.CreateJobRunsRecords(workflowId, dt2.Rows[ctr]["job_id"].ToString(),
-                        int.Parse(dt2.Rows[ctr]["job_order"].ToString()),
+                    m_sqlLiteWorkflow.CreateJobRunsRecords(workflowId, dtJobs.Rows[ctr]["job_id"].ToString(),
+                        int.Parse(dtJobs.Rows[ctr]["job_order"].ToString()),
                         ExecutionStatus.Created.ToString());
                 }
                 m_sqlLiteWorkflow.CommitTransaction();
@@ -301,7 +299,7 @@ namespace Zensaro.WorkflowFramework
         protected void BuildJobItemsList(DataTable dt, out List<JobItem> jobItems)
         {
             string deleteWorkflowJobID = string.Empty;
-            bool hasSetDZItem = false;
+            bool hasSetDeleteWorkflowItem = false;
             jobItems = new List<JobItem>();
 
             for (int ctr = 0; ctr < dt.Rows.Count; ctr++)
@@ -318,13 +316,13 @@ namespace Zensaro.WorkflowFramework
                 // Only the first row whose job_id equals its delete_workflow_job_id is flagged.
                 // After that the column is no longer read, so at most one item has
                 // IsDeleteWorkflowJob set.
-                if (!hasSetDZItem)
+                if (!hasSetDeleteWorkflowItem)
                 {
                     m_sqlLiteWorkflow.GetDbString(dt.Rows[ctr]["delete_workflow_job_id"], ref deleteWorkflowJobID);
 
                     if (deleteWorkflowJobID == jobItem.JobID)
                     {
-                        hasSetDZItem = true;
+                        hasSetDeleteWorkflowItem = true;
                         jobItem.IsDeleteWorkflowJob = true;
                     }
                 }
@@ -1005,14 +1003,14 @@ namespace Zensaro.WorkflowFramework
 
         private void GetResultsFilesWithExtensions(DataTable dt, ref List<string> resultFiles)
         {
-            string tmpStr;
+            string fileName;
 
             foreach (DataRow dr in dt.Rows)
             {
-                tmpStr = dr["file_name"].ToString();
+                fileName = dr["file_name"].ToString();
 
-                if (!resultFiles.Contains(tmpStr))
-                    resultFiles.Add(tmpStr);
+                if (!resultFiles.Contains(fileName))
+                    resultFiles.Add(fileName);
             }
         }
 
@@ -1356,7 +1354,7 @@ namespace Zensaro.WorkflowFramework
             // for every row in the datasource page set >> create a input col
             string col_name = string.Empty;
             string ext = string.Empty;
-            string nam = string.Empty;
+            string displayName = string.Empty;
             string type = string.Empty;
             PathOption pathOption;
             ColumnType colType;
@@ -1393,7 +1391,7 @@ namespace Zensaro.WorkflowFramework
                 m_sqlLiteWorkflow.GetDbString(dr["extension"], ref ext);
                 m_sqlLiteWorkflow.GetDbBool(dr["optional"],ref optional);
                 m_sqlLiteWorkflow.GetDbInt32(dr["display_index"], ref displayIndex);
-                m_sqlLiteWorkflow.GetDbString(dr["display_name"], ref nam);
+                m_sqlLiteWorkflow.GetDbString(dr["display_name"], ref displayName);
                 m_sqlLiteWorkflow.GetDbBool(dr["display_path"], ref displayPath);
                 m_sqlLiteWorkflow.GetDbBool(dr["lock_source"], ref lockSource);
                 m_sqlLiteWorkflow.GetDbBool(dr["copy_to_local"], ref copyToLocal);
@@ -1417,7 +1415,7 @@ namespace Zensaro.WorkflowFramework
                 // Extensions are comma separated and trimmed, so "a, b" becomes ["a","b"]. An
                 // empty extension gives a one-element array holding the empty string.
                 inputColumns.Add(new InputColumn(col_name, ext.Split(new char[] { ',' }).Select(e => e.Trim()).ToArray(),
-                     nam, pathOption, colType, optional, displayIndex, primarySource, primaryResults, relatedColumnName, displayPath, localColumn, lockColumn, analysisValue));
+                     displayName, pathOption, colType, optional, displayIndex, primarySource, primaryResults, relatedColumnName, displayPath, localColumn, lockColumn, analysisValue));
             }
 
             return inputColumns;
