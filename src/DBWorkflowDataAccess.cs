@@ -762,9 +762,7 @@ namespace Zensaro.WorkflowFramework
 
         public string ConvertStatusTypeToString(ExecutionStatus statusType)
         {
-            string statusTypeString = statusType.ToString();
-
-            return statusTypeString;
+            return statusType.ToString();
         }
 
         public ExecutionStatus ConvertStringToStatusType(string statusString)
@@ -1107,7 +1105,6 @@ namespace Zensaro.WorkflowFramework
 
                     foreach (DataRow dr in dt.Rows)
                     {
-                        dr["extension"].ToString();
                         dictExtensions.Add(dr["column_name"].ToString(), dr["extension"].ToString());
 
                     }
@@ -1523,10 +1520,8 @@ namespace Zensaro.WorkflowFramework
                 // InputRow instead of joining the first.
                 int row = 0;
                 string value = string.Empty;
-                string column = string.Empty;
                 InputRow inputRow = new InputRow();
                 int datasource_id = 0;
-                List<InputRow> returnVal;
 
                 foreach (DataRow record in dt.Rows)
                 {
@@ -1556,9 +1551,7 @@ namespace Zensaro.WorkflowFramework
                 if (inputRow.Values.Count() > 0)
                     inputRows.Add(inputRow);
 
-                returnVal = inputRows;
-
-                return returnVal;
+                return inputRows;
 
             }
             catch (Exception ex)

@@ -293,7 +293,6 @@ namespace Zensaro.WorkflowFramework
             try
             {
                 OpenDatabaseFile();
-                WorkflowItem workflowItem = new WorkflowItem();
                 DataTable dataTable = m_AnalysisSupportDB.GetWorkflowBySubmitDate(submitDate);
                 // Zero rows and duplicate rows for the same submit date are both treated as an
                 // error.
@@ -303,8 +302,7 @@ namespace Zensaro.WorkflowFramework
                 }
                 // Only the history row fields are filled here; status, IDs and files are not read
                 // from the job database.
-                workflowItem = GetWorkflowItem(dataTable.Rows[0]);
-                return workflowItem;
+                return GetWorkflowItem(dataTable.Rows[0]);
             }
             catch (Exception e)
             {
@@ -525,9 +523,8 @@ namespace Zensaro.WorkflowFramework
                 }
                 else
                 {
-                    string columnName = this.ValueColNameParamRaw;
                     // A DBNull value fails this cast, and the error comes back as a plain Exception.
-                    string data = (string)dataTable.DefaultView[0][columnName];
+                    string data = (string)dataTable.DefaultView[0][this.ValueColNameParamRaw];
                     // The filter is cleared only on this success path; a throw above leaves it
                     // set.
                     dataTable.DefaultView.RowFilter = string.Empty;
